@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -56,6 +57,16 @@ static class Ui
     public static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (Control y in All(x)) yield return y; } }
     /// <summary>Clicks the dialog's button with this text, ignoring mnemonics.</summary>
     public static void Click(Form f, string text) { All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick(); }
+    /// <summary>Fills in a file dialog's name and type boxes and clicks its Open or Save button.</summary>
+    public static void File(Form f, string path, int type = 0)
+    {
+        int top = All(f).OfType<Label>().First(l => l.Text == "File name:").Top;
+        ComboBox name = All(f).OfType<ComboBox>().First(c => c.Top == top);
+        All(f).OfType<ComboBox>().First(c => c != name && c.Items.Count > 0 && c.Items[0].ToString().Contains("*.")).SelectedIndex = type;
+        name.Text = path;
+        Click(f, f.Text.StartsWith("Save") ? "Save" : "Open");
+    }
+    public static string Folder() { string d = Path.Combine(Path.GetTempPath(), "sheet-tests-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
     /// <summary>Clicks a menu command or toolbar item of the window by its text.</summary>
     public static void Command(Sheet s, string text) { Items(s).First(i => i.Text == text).PerformClick(); Application.DoEvents(); }
     public static IEnumerable<ToolStripItem> Items(Sheet s)
@@ -67,8 +78,8 @@ static class Ui
     public static void Set(Sheet s, string name, object value) { typeof(Sheet).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(s, value); }
     public static object Call(Sheet s, string name, params object[] args) { try { return typeof(Sheet).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s, args); } catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } }
     public static DataGridView Grid(Sheet s) { return Get<DataGridView>(s, "grid"); }
-    /// <summary>Selects the cell and pastes the block there, as a paste from the clipboard does.</summary>
-    public static void Paste(Sheet s, int col, int row, string text) { DataGridView g = Grid(s); g.ClearSelection(); g.CurrentCell = g[col, row]; Call(s, "PasteText", text); }
+    /// <summary>Clicks into the grid, selects the cell and pastes the block there, as a paste from the clipboard does.</summary>
+    public static void Paste(Sheet s, int col, int row, string text) { DataGridView g = Grid(s); g.Focus(); g.ClearSelection(); g.CurrentCell = g[col, row]; Call(s, "PasteText", text); }
     public static object Value(Sheet s, int col, int row) { return Grid(s)[col, row].Value; }
     public static Cell Data(Sheet s, int col, int row) { return (Cell)Call(s, "Data", Grid(s)[col, row]); }
 }

@@ -42,13 +42,14 @@ static class Ui
             try { test(s); } finally { s.Dispose(); }
         });
     }
-    /// <summary>Answers the next dialog that opens over the window.</summary>
+    /// <summary>Answers the next dialog that opens over the window or over a dialog already open.</summary>
     public static void Answer(Action<Form> answer)
     {
+        List<Form> open = Application.OpenForms.Cast<Form>().ToList();
         System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };
         t.Tick += delegate
         {
-            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
+            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && !open.Contains(x));
             if (f == null) return;
             t.Stop(); t.Dispose(); answer(f);
         };
@@ -78,8 +79,14 @@ static class Ui
     public static void Set(Sheet s, string name, object value) { typeof(Sheet).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(s, value); }
     public static object Call(Sheet s, string name, params object[] args) { try { return typeof(Sheet).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s, args); } catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } }
     public static DataGridView Grid(Sheet s) { return Get<DataGridView>(s, "grid"); }
-    /// <summary>Clicks into the grid, selects the cell and pastes the block there, as a paste from the clipboard does.</summary>
-    public static void Paste(Sheet s, int col, int row, string text) { DataGridView g = Grid(s); g.Focus(); g.ClearSelection(); g.CurrentCell = g[col, row]; Call(s, "PasteText", text); }
+    /// <summary>Clicks into the grid and selects the cell, or the block from it to the second corner.</summary>
+    public static void Select(Sheet s, int col, int row, int toCol = -1, int toRow = -1)
+    {
+        DataGridView g = Grid(s); g.Focus(); g.ClearSelection(); g.CurrentCell = g[col, row];
+        for (int r = row; r <= toRow; r++) for (int c = col; c <= toCol; c++) g[c, r].Selected = true;
+    }
+    /// <summary>Selects the cell and pastes the block there, as a paste from the clipboard does.</summary>
+    public static void Paste(Sheet s, int col, int row, string text) { Select(s, col, row); Call(s, "PasteText", text); }
     public static object Value(Sheet s, int col, int row) { return Grid(s)[col, row].Value; }
     public static Cell Data(Sheet s, int col, int row) { return (Cell)Call(s, "Data", Grid(s)[col, row]); }
 }

@@ -17,7 +17,7 @@ public class DataTests
             Ui.Command(s, "Import CSV as a sheet...");
             Ui.Answer(f => Ui.File(f, csv));
             Ui.Command(s, "Import CSV as a sheet...");
-            Assert.Equal(new[] { "Sheet 1", "people", "people 2" }, Ui.Get<TabControl>(s, "tabs").TabPages.Cast<TabPage>().Select(p => p.Text));
+            Assert.Equal(new[] { "Sheet 1", "people", "people 2" }, Ui.Tabs(s));
             Assert.Equal("Smith, Jo", Ui.Value(s, 0, 1));
             Assert.Equal("said \"hi\"", Ui.Value(s, 1, 1));
 

@@ -34,7 +34,7 @@ public class FileTests
             Assert.Equal(2.0, Ui.Value(s, 0, 1));
             Ui.Answer(f => Ui.File(f, single));
             Ui.Command(s, "Open...");
-            Assert.Equal("Solo", Ui.Get<TabControl>(s, "tabs").TabPages[0].Text);
+            Assert.Equal(new[] { "Solo" }, Ui.Tabs(s));
             Assert.Equal(42.0, Ui.Value(s, 0, 0));
             // An Excel file opens unsaved and without a path, so Save asks for a new file.
             Ui.Answer(f => Ui.File(f, excel));

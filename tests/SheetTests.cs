@@ -17,7 +17,7 @@ public class SheetTests
             Assert.Contains(Ui.Items(s), i => i.Text == "Reset style");
             Assert.Equal(26, Ui.Grid(s).ColumnCount);
             Assert.Equal(100, Ui.Grid(s).RowCount);
-            Assert.Equal("Sheet 1", Ui.Get<TabControl>(s, "tabs").TabPages.Cast<TabPage>().Single().Text);
+            Assert.Equal(new[] { "Sheet 1" }, Ui.Tabs(s));
             Assert.Equal("Simple Sheet - Untitled", s.Text);
         });
     }
@@ -61,7 +61,6 @@ public class SheetTests
     {
         Ui.Window(s =>
         {
-            Func<string[]> names = () => Ui.Get<TabControl>(s, "tabs").TabPages.Cast<TabPage>().Select(p => p.Text).ToArray();
             Action<string, bool> rename = (name, refused) =>
             {
                 Ui.Answer(f => { Ui.All(f).OfType<TextBox>().Single().Text = name; if (refused) Ui.Answer(m => Ui.Click(m, "OK")); Ui.Click(f, "OK"); });
@@ -69,15 +68,15 @@ public class SheetTests
             };
             Ui.Command(s, "Add sheet");
             rename("Costs", false);
-            Assert.Equal(new[] { "Sheet 1", "Costs" }, names());
+            Assert.Equal(new[] { "Sheet 1", "Costs" }, Ui.Tabs(s));
             rename("sheet 1", true);
-            Assert.Equal(new[] { "Sheet 1", "Costs" }, names());
+            Assert.Equal(new[] { "Sheet 1", "Costs" }, Ui.Tabs(s));
 
             Ui.Command(s, "Delete sheet");
-            Assert.Equal(new[] { "Sheet 1" }, names());
+            Assert.Equal(new[] { "Sheet 1" }, Ui.Tabs(s));
             Ui.Answer(m => Ui.Click(m, "OK"));
             Ui.Command(s, "Delete sheet");
-            Assert.Equal(new[] { "Sheet 1" }, names());
+            Assert.Equal(new[] { "Sheet 1" }, Ui.Tabs(s));
         });
     }
 

@@ -76,9 +76,9 @@ static class Ui
         while (items.Count > 0) { ToolStripItem i = items.Pop(); yield return i; ToolStripDropDownItem d = i as ToolStripDropDownItem; if (d != null) foreach (ToolStripItem x in d.DropDownItems) items.Push(x); }
     }
     public static T Get<T>(Sheet s, string name) { return (T)typeof(Sheet).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s); }
-    public static void Set(Sheet s, string name, object value) { typeof(Sheet).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(s, value); }
     public static object Call(Sheet s, string name, params object[] args) { try { return typeof(Sheet).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s, args); } catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } }
     public static DataGridView Grid(Sheet s) { return Get<DataGridView>(s, "grid"); }
+    public static string[] Tabs(Sheet s) { return Get<TabControl>(s, "tabs").TabPages.Cast<TabPage>().Select(p => p.Text).ToArray(); }
     /// <summary>Clicks into the grid and selects the cell, or the block from it to the second corner.</summary>
     public static void Select(Sheet s, int col, int row, int toCol = -1, int toRow = -1)
     {

@@ -241,7 +241,7 @@ public class Sheet : Form {
     /// including the limit messages thrown by the sheet and paste commands, is shown to the user
     /// instead of escaping the event handler.
     /// </summary>
-    void Run(Action a){ try { Commit(); a(); } catch(Exception ex){MessageBox.Show(this,ex.Message,"Simple Sheet",MessageBoxButtons.OK,MessageBoxIcon.Information);} }
+    void Run(Action a){ try { Commit(); a(); if(formula.Focused&&grid.CurrentCell!=null)formula.Text=Data(grid.CurrentCell).Raw; } catch(Exception ex){MessageBox.Show(this,ex.Message,"Simple Sheet",MessageBoxButtons.OK,MessageBoxIcon.Information);} }
     /// <summary>
     /// Turns a zero-based column index into letters in bijective base 26: 0 gives A, 25 gives Z, 26
     /// becomes 27 and gives remainders 0 and 0, so AA, and 701 gives ZZ.

@@ -62,6 +62,23 @@ public class DataTests
     }
 
     [Fact]
+    public void PasteWhileTheFormulaBarHasFocusKeepsThePastedValue()
+    {
+        Ui.Window(s =>
+        {
+            Ui.Select(s, 0, 0);
+            Clipboard.SetText("Alpha\t7");
+            TextBox bar = Ui.Get<TextBox>(s, "formula");
+            bar.Focus();
+            Assert.True(bar.Focused);
+            Ui.Command(s, "Paste   Ctrl+V");
+            Ui.Grid(s).Focus(); Application.DoEvents();
+            Assert.Equal("Alpha", Ui.Data(s, 0, 0).Raw);
+            Assert.Equal(7.0, Ui.Value(s, 1, 0));
+        });
+    }
+
+    [Fact]
     public void FindNextReplaceAndReplaceAll()
     {
         Ui.Window(s =>

@@ -316,8 +316,8 @@ public static class ExcelFile
                     // gives Currency, "yyyy-mm-dd" gives Date and "0" gives Integer. Built-in ids
                     // are checked too: 9 and 10 are percent, 14 to 22 are date, 5 to 8 are
                     // currency, 1 is integer, and 2 and 4 are number. Unmatched formats keep
-                    // Cell's default.
-                    if (numFmt == 9 || numFmt == 10 || fmt.Contains("%")) cell.Number = "Percent"; else if ((numFmt >= 14 && numFmt <= 22) || Regex.IsMatch(fmt, "[yYdD]")) cell.Number = "Date"; else if (numFmt >= 5 && numFmt <= 8 || fmt.Contains("$") || fmt.Contains("£")) cell.Number = "Currency"; else if (numFmt == 1 || fmt == "0") cell.Number = "Integer"; else if (numFmt == 2 || numFmt == 4 || fmt.Contains("0.00")) cell.Number = "Number";
+                    // Cell's default. Bracketed tags such as [Red] are skipped in the date test.
+                    if (numFmt == 9 || numFmt == 10 || fmt.Contains("%")) cell.Number = "Percent"; else if ((numFmt >= 14 && numFmt <= 22) || Regex.IsMatch(Regex.Replace(fmt, @"\[[^\]]*\]", ""), "[yYdD]")) cell.Number = "Date"; else if (numFmt >= 5 && numFmt <= 8 || fmt.Contains("$") || fmt.Contains("£")) cell.Number = "Currency"; else if (numFmt == 1 || fmt == "0") cell.Number = "Integer"; else if (numFmt == 2 || numFmt == 4 || fmt.Contains("0.00")) cell.Number = "Number";
                     styles.Add(cell);
                 }
             }

@@ -30,6 +30,17 @@ public class ExcelTests
         Cell c = read.Sheets[0].Cells.Single();
         Assert.Equal(new object[] { 1, 2, "x", true, 14f, "#704BD2", "#C4F0E7", "Right", true, "Percent" }, new object[] { c.Row, c.Col, c.Raw, c.Bold, c.Size, c.Fore, c.Back, c.Align, c.Border, c.Number });
         Assert.Equal(new[] { 75, 200, 115 }, read.Sheets[0].Widths.Take(3));
+        // A red colour tag for negatives holds a "d" but makes no date.
+        string file = Write(Book(1, new Cell { Raw = "-5", Number = "Currency" }, new Cell { Row = 1, Raw = "-5", Number = "Number" }));
+        using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Update))
+        {
+            ZipArchiveEntry entry = zip.GetEntry("xl/styles.xml");
+            string xml; using (StreamReader r = new StreamReader(entry.Open())) xml = r.ReadToEnd();
+            entry.Delete();
+            xml = xml.Replace("#,##0.00\"", "#,##0.00;[Red]-&quot;$&quot;#,##0.00\"").Replace("\"0.00\"", "\"0.00;[Red]-0.00\"");
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("xl/styles.xml").Open())) w.Write(xml);
+        }
+        Assert.Equal(new[] { "Currency", "Number" }, ExcelFile.Read(file).Sheets[0].Cells.Select(x => x.Number));
     }
 
     [Fact]

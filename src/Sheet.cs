@@ -484,7 +484,7 @@ public class Sheet : Form {
     /// become empty fields: selecting A1 and C1, holding x and z, copies x, an empty field and z.
     /// Cut copies first, then clears the same cells.
     /// </summary>
-    void Copy(bool cut){ var cells=Selected().ToList(); if(cells.Count==0)return; int a=cells.Min(c=>c.ColumnIndex),b=cells.Max(c=>c.ColumnIndex); var rows=cells.Select(c=>c.RowIndex).Distinct().OrderBy(r=>r); List<string> lines=new List<string>(); foreach(int r in rows)lines.Add(string.Join("\t",Enumerable.Range(a,b-a+1).Select(c=>grid[c,r].Selected?Data(grid[c,r]).Raw:""))); Clipboard.SetText(string.Join("\r\n",lines)); if(cut)Clear(); }
+    void Copy(bool cut){ var cells=Selected().ToList(); if(cells.Count==0)return; int a=cells.Min(c=>c.ColumnIndex),b=cells.Max(c=>c.ColumnIndex); var rows=cells.Select(c=>c.RowIndex).Distinct().OrderBy(r=>r); List<string> lines=new List<string>(); foreach(int r in rows)lines.Add(string.Join("\t",Enumerable.Range(a,b-a+1).Select(c=>grid[c,r].Selected?Data(grid[c,r]).Raw:""))); string text=string.Join("\r\n",lines); if(text=="")Clipboard.Clear(); else Clipboard.SetText(text); if(cut)Clear(); }
     void Paste(){ if(grid.CurrentCell==null||!Clipboard.ContainsText())return;PasteText(Clipboard.GetText()); }
     /// <summary>
     /// Pastes a tab- and line-separated block from the current cell. Line endings are normalised

@@ -552,10 +552,10 @@ public class Sheet : Form {
     /// Scans cells in row-major order, starting just after the current cell and wrapping, so the
     /// current cell is checked last. With 3 columns and the current cell at row 1, column 2, the
     /// position is 5 and the scan starts at 6, which is row 2, column 0. A match in a hidden row
-    /// clears all filters first. The match becomes the only selected cell, and its row is scrolled
-    /// to the top.
+    /// clears all filters first. The match becomes the only selected cell, and its row, unless
+    /// frozen, is scrolled to the top.
     /// </summary>
-    bool FindNext(string find,bool matchCase){ if(find=="")return false;int current=grid.CurrentCell==null?-1:grid.CurrentCell.RowIndex*grid.ColumnCount+grid.CurrentCell.ColumnIndex;int total=grid.RowCount*grid.ColumnCount;for(int offset=1;offset<=total;offset++){int n=(current+offset)%total;int r=n/grid.ColumnCount,c=n%grid.ColumnCount;if(grid[c,r].Tag!=null&&Data(grid[c,r]).Raw.IndexOf(find,matchCase?StringComparison.CurrentCulture:StringComparison.CurrentCultureIgnoreCase)>=0){if(!grid.Rows[r].Visible){Doc.Filters.Clear();ApplyFilters();Changed();}grid.ClearSelection();grid.CurrentCell=grid[c,r];grid[c,r].Selected=true;grid.FirstDisplayedScrollingRowIndex=r;return true;}}return false; }
+    bool FindNext(string find,bool matchCase){ if(find=="")return false;int current=grid.CurrentCell==null?-1:grid.CurrentCell.RowIndex*grid.ColumnCount+grid.CurrentCell.ColumnIndex;int total=grid.RowCount*grid.ColumnCount;for(int offset=1;offset<=total;offset++){int n=(current+offset)%total;int r=n/grid.ColumnCount,c=n%grid.ColumnCount;if(grid[c,r].Tag!=null&&Data(grid[c,r]).Raw.IndexOf(find,matchCase?StringComparison.CurrentCulture:StringComparison.CurrentCultureIgnoreCase)>=0){if(!grid.Rows[r].Visible){Doc.Filters.Clear();ApplyFilters();Changed();}grid.ClearSelection();grid.CurrentCell=grid[c,r];grid[c,r].Selected=true;if(!grid.Rows[r].Frozen)grid.FirstDisplayedScrollingRowIndex=r;return true;}}return false; }
     /// <summary>
     /// Rewrites every matching Raw and counts the cells changed. Recalculation and the single undo
     /// step happen only when something changed.

@@ -106,24 +106,24 @@ public class Expression
                     if (Regex.IsMatch(first, @"^\$?[A-Z]+\$?[1-9][0-9]*$") && Eat(':'))
                     {
                         string second = Name();
-                        int a, ac, b, bc;
-                        Sheet.Reference(first, out a, out ac);
-                        Sheet.Reference(second, out b, out bc);
+                        int fromRow, fromCol, toRow, toCol;
+                        Sheet.Reference(first, out fromRow, out fromCol);
+                        Sheet.Reference(second, out toRow, out toCol);
                         // Row indexes of 10000 or more and column indexes of 100 or more give
                         // #REF!.
-                        if (a >= 10000 || b >= 10000 || ac >= 100 || bc >= 100) throw new Exception("#REF!");
-                        for (int r = Math.Min(a, b); r <= Math.Max(a, b); r++)
-                            for (int c = Math.Min(ac, bc); c <= Math.Max(ac, bc); c++)
+                        if (fromRow >= 10000 || toRow >= 10000 || fromCol >= 100 || toCol >= 100) throw new Exception("#REF!");
+                        for (int r = Math.Min(fromRow, toRow); r <= Math.Max(fromRow, toRow); r++)
+                            for (int c = Math.Min(fromCol, toCol); c <= Math.Max(fromCol, toCol); c++)
                             {
-                                string ad = "";
+                                string letters = "";
                                 // Turns the zero-based column c back into letters; for c=27, q=28
                                 // gives 'B', then q=1 gives 'A', so the result is "AB". The row is
                                 // written as r+1.
                                 for (int q = c + 1; q > 0; q = (q - 1) / 26)
-                                    ad = (char)('A' + (q - 1) % 26) + ad;
+                                    letters = (char)('A' + (q - 1) % 26) + letters;
                                 // Cells in a range that are empty or not numeric are skipped,
                                 // whereas a direct argument would throw #VALUE!.
-                                if (double.TryParse(Convert.ToString(read(ad + (r + 1)), CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) xs.Add(d);
+                                if (double.TryParse(Convert.ToString(read(letters + (r + 1)), CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) xs.Add(d);
                             }
                     }
                     else { pos = p; xs.Add(Add()); }
@@ -139,10 +139,10 @@ public class Expression
         }
         // A numeric literal is read as digits and dots only, so "1.2.3" fails TryParse and gives
         // #ERROR!.
-        Space(); int a2 = pos;
+        Space(); int start = pos;
         while (pos < text.Length && (char.IsDigit(text[pos]) || text[pos] == '.')) pos++;
-        double x2;
-        if (a2 == pos || !double.TryParse(text.Substring(a2, pos - a2), NumberStyles.Float, CultureInfo.InvariantCulture, out x2)) throw new Exception("#ERROR!");
-        return x2;
+        double number;
+        if (start == pos || !double.TryParse(text.Substring(start, pos - start), NumberStyles.Float, CultureInfo.InvariantCulture, out number)) throw new Exception("#ERROR!");
+        return number;
     }
 }

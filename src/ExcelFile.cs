@@ -24,16 +24,16 @@ public static class ExcelFile
     /// <summary>
     /// The spreadsheetml namespace is used for every workbook, sheet and style element.
     /// </summary>
-    static XNamespace ns = (XNamespace)"http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    static XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     /// <summary>
     /// The office relationships namespace is used for r:id attributes and as the prefix of
     /// relationship Type values.
     /// </summary>
-    static XNamespace rel = (XNamespace)"http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    static XNamespace rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
     /// <summary>
     /// The package relationships namespace is used for the root elements of the .rels parts.
     /// </summary>
-    static XNamespace pkg = (XNamespace)"http://schemas.openxmlformats.org/package/2006/relationships";
+    static XNamespace pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
     /// <summary>
     /// Numbers are formatted and parsed with the invariant culture, so the decimal separator in the
     /// file does not depend on the user's locale.
@@ -44,7 +44,7 @@ public static class ExcelFile
     /// Turns a zero-based column index into letters in bijective base 26. For example, 27 becomes
     /// c=28, which gives 'B' and then c=1, which gives 'A', so the result is "AB".
     /// </summary>
-    static string Col(int c) { string s = ""; c++; while (c > 0) { s = (char)(65 + (c - 1) % 26) + s; c = (c - 1) / 26; } return s; }
+    static string Col(int c) { string s = ""; c++; while (c > 0) { s = (char)('A' + (c - 1) % 26) + s; c = (c - 1) / 26; } return s; }
     static void Put(ZipArchive zip, string name, XDocument xml) { var e = zip.CreateEntry(name); using (var s = e.Open()) xml.Save(s); }
     /// <summary>
     /// Throws when the part is missing or its uncompressed length exceeds 30,000,000 bytes, so size
@@ -102,13 +102,13 @@ public static class ExcelFile
         };
         // Registers every style before any sheet is written, so the styles list is complete when
         // the style part is built after the sheets.
-        foreach (var sheet in book.Sheets) foreach (var c in sheet.Cells) { var copy = c; styleIndex(copy); }
+        foreach (var sheet in book.Sheets) foreach (var c in sheet.Cells) styleIndex(c);
 
         // ZipArchiveMode.Create opens the file as a new file, so a file already at the path makes
         // this throw.
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
         {
-            XNamespace ct = (XNamespace)"http://schemas.openxmlformats.org/package/2006/content-types";
+            XNamespace ct = "http://schemas.openxmlformats.org/package/2006/content-types";
             XElement types = new XElement(ct + "Types");
             types.Add(new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")));
             types.Add(new XElement(ct + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")));
@@ -129,18 +129,18 @@ public static class ExcelFile
                 wbRels.Add(new XElement(pkg + "Relationship", new XAttribute("Id", rid), new XAttribute("Type", rel.NamespaceName + "/worksheet"), new XAttribute("Target", "worksheets/sheet" + (si + 1) + ".xml")));
                 types.Add(new XElement(ct + "Override", new XAttribute("PartName", "/xl/worksheets/sheet" + (si + 1) + ".xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")));
 
-                XElement x = new XElement(ns + "worksheet");
+                XElement worksheet = new XElement(ns + "worksheet");
                 XElement view = new XElement(ns + "sheetView", new XAttribute("workbookViewId", 0));
                 // A frozen pane splits after the first row, so row 1 stays visible while
                 // scrolling.
                 if (doc.Freeze) view.Add(new XElement(ns + "pane", new XAttribute("ySplit", 1), new XAttribute("topLeftCell", "A2"), new XAttribute("activePane", "bottomLeft"), new XAttribute("state", "frozen")));
-                x.Add(new XElement(ns + "sheetViews", view));
+                worksheet.Add(new XElement(ns + "sheetViews", view));
                 XElement cols = new XElement(ns + "cols");
                 // Converts pixel widths to character units with (px - 5) / 7, so the default 115
                 // px becomes 110/7 ≈ 15.71. Columns beyond the Widths list use 115 px. Read
                 // reverses this conversion.
                 for (int c = 0; c < doc.Cols; c++) cols.Add(new XElement(ns + "col", new XAttribute("min", c + 1), new XAttribute("max", c + 1), new XAttribute("width", ((doc.Widths.Count > c ? doc.Widths[c] : 115) - 5) / 7.0), new XAttribute("customWidth", 1)));
-                x.Add(cols);
+                worksheet.Add(cols);
                 XElement data = new XElement(ns + "sheetData");
                 // Rows are written in ascending order and cells within each row by column. The
                 // zero-based Row becomes the one-based r attribute.
@@ -176,13 +176,13 @@ public static class ExcelFile
                     }
                     data.Add(row);
                 }
-                x.Add(data);
+                worksheet.Add(data);
                 // The filter covers A1 through the last column and the last used row, so 5 columns
                 // with a last row index of 9 give "A1:E10". It is added only when there is data
                 // below the header.
                 int maxRow = doc.Cells.Count == 0 ? 0 : doc.Cells.Max(c => c.Row);
-                if (doc.Headers && maxRow > 0) { XElement filter = new XElement(ns + "autoFilter", new XAttribute("ref", "A1:" + Col(doc.Cols - 1) + (maxRow + 1))); x.Add(filter); }
-                Put(zip, "xl/worksheets/sheet" + (si + 1) + ".xml", new XDocument(x));
+                if (doc.Headers && maxRow > 0) worksheet.Add(new XElement(ns + "autoFilter", new XAttribute("ref", "A1:" + Col(doc.Cols - 1) + (maxRow + 1))));
+                Put(zip, "xl/worksheets/sheet" + (si + 1) + ".xml", new XDocument(worksheet));
             }
             // The styles relationship uses the id "styles", which cannot clash with the rIdN ids
             // given to sheets.
@@ -199,18 +199,18 @@ public static class ExcelFile
             // The five custom formats get ids 164 to 168, the range where custom ids begin. Their
             // position in this array is what each xf's numFmtId is derived from below.
             var formats = new string[] { "Number", "Currency", "Percent", "Date", "Integer" };
-            XElement numFmts = new XElement(ns + "numFmts", new XAttribute("count", 5));
+            XElement numFmts = new XElement(ns + "numFmts", new XAttribute("count", formats.Length));
             for (int i = 0; i < formats.Length; i++) numFmts.Add(new XElement(ns + "numFmt", new XAttribute("numFmtId", 164 + i), new XAttribute("formatCode", FormatCode(formats[i]))));
             styleSheet.Add(numFmts);
             XElement fonts = new XElement(ns + "fonts", new XAttribute("count", styles.Count));
             // One font is written per style entry, so font i always belongs to style i. A missing
             // foreground colour falls back to black.
-            foreach (var s in styles) { var st = (Cell)s; XElement f = new XElement(ns + "font", new XElement(ns+"sz",new XAttribute("val",st.Size)),new XElement(ns+"name",new XAttribute("val","Segoe UI")),new XElement(ns+"color",new XAttribute("rgb",Rgb(st.Fore,"#000000")))); if(st.Bold) f.Add(new XElement(ns+"b")); fonts.Add(f); }
+            foreach (var st in styles) { XElement f = new XElement(ns + "font", new XElement(ns+"sz",new XAttribute("val",st.Size)),new XElement(ns+"name",new XAttribute("val","Segoe UI")),new XElement(ns+"color",new XAttribute("rgb",Rgb(st.Fore,"#000000")))); if(st.Bold) f.Add(new XElement(ns+"b")); fonts.Add(f); }
             styleSheet.Add(fonts);
             // Fills 0 and 1 are the reserved none and gray125 patterns. Style fills therefore
             // start at index 2, and the count is styles.Count + 2.
             XElement fills = new XElement(ns + "fills", new XAttribute("count", styles.Count + 2), new XElement(ns+"fill",new XElement(ns+"patternFill",new XAttribute("patternType","none"))), new XElement(ns+"fill",new XElement(ns+"patternFill",new XAttribute("patternType","gray125"))));
-            foreach (var s in styles) { var st=(Cell)s; fills.Add(new XElement(ns+"fill",new XElement(ns+"patternFill",new XAttribute("patternType","solid"),new XElement(ns+"fgColor",new XAttribute("rgb",Rgb(st.Back,"#FFFFFF"))),new XElement(ns+"bgColor",new XAttribute("indexed",64))))); }
+            foreach (var st in styles) { fills.Add(new XElement(ns+"fill",new XElement(ns+"patternFill",new XAttribute("patternType","solid"),new XElement(ns+"fgColor",new XAttribute("rgb",Rgb(st.Back,"#FFFFFF"))),new XElement(ns+"bgColor",new XAttribute("indexed",64))))); }
             styleSheet.Add(fills);
             // Border 0 has no lines, and border 1 has thin lines on all four sides. A cell's
             // Border flag chooses between the two.
@@ -219,7 +219,7 @@ public static class ExcelFile
             styleSheet.Add(new XElement(ns+"cellStyleXfs",new XAttribute("count",1),new XElement(ns+"xf",new XAttribute("numFmtId",0),new XAttribute("fontId",0),new XAttribute("fillId",0),new XAttribute("borderId",0))));
             XElement xfs = new XElement(ns + "cellXfs", new XAttribute("count", styles.Count));
             for (int i = 0; i < styles.Count; i++) {
-                var st=(Cell)styles[i]; int n=Array.IndexOf(formats,st.Number);
+                var st=styles[i]; int n=Array.IndexOf(formats,st.Number);
                 // xf i points to font i, fill i+2, border 0 or 1, and numFmtId 164 plus the
                 // format's array position, or 0 for General. Align is lowercased to the schema's
                 // values, for example "Left" becomes "left".
@@ -375,8 +375,8 @@ public static class ExcelFile
                     // and inline strings pass through Literal, booleans become TRUE or FALSE, and
                     // other cells keep v as stored.
                     if (f != null) { if (Attr(f,"t","") == "shared" && f.Value == "") { Tuple<string,int,int> source; if (!shifted.TryGetValue(Attr(f,"si","0"), out source)) throw new Exception("Missing shared formula definition."); cell.Raw = "=" + ShiftFormula(source.Item1, r - source.Item2, c - source.Item3); } else cell.Raw = "=" + f.Value; }
-                    else if (type == "s") { int si = int.Parse(v); cell.Raw = shared[si]; cell.Raw = Literal(cell.Raw); }
-                    else if (type == "inlineStr") { cell.Raw = string.Concat(cNode.Descendants(ns + "t").Select(t => t.Value)); cell.Raw = Literal(cell.Raw); }
+                    else if (type == "s") cell.Raw = Literal(shared[int.Parse(v)]);
+                    else if (type == "inlineStr") cell.Raw = Literal(string.Concat(cNode.Descendants(ns + "t").Select(t => t.Value)));
                     else if (type == "b") cell.Raw = v == "1" ? "TRUE" : "FALSE";
                     else cell.Raw = v;
                     doc.Cells.Add(cell);

@@ -81,7 +81,7 @@ public class Sheet : Form {
         TableLayoutPanel t = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 8, ColumnCount = 1, Padding = new Padding(15, 0, 15, 9) };
         // Fixed heights for the banner, menu, action toolbar, style toolbar, formula bar and tabs.
         // The grid row then takes the remaining height, and the status row is fixed at 29.
-        int h; foreach (int r in new[] { 65, 29, 41, 39, 39, 34 }) { h = r; t.RowStyles.Add(new RowStyle(SizeType.Absolute, h)); }
+        foreach (int h in new[] { 65, 29, 41, 39, 39, 34 }) t.RowStyles.Add(new RowStyle(SizeType.Absolute, h));
         t.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); t.RowStyles.Add(new RowStyle(SizeType.Absolute, 29)); Controls.Add(t);
         Panel hero = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0), BackColor = purple };
         hero.Paint += delegate(object s, PaintEventArgs e) {
@@ -93,11 +93,11 @@ public class Sheet : Form {
         t.Controls.Add(hero, 0, 0);
         MenuStrip ms = new MenuStrip { Dock = DockStyle.Fill, BackColor = BackColor, Padding = new Padding(0), Font = Font }; MainMenuStrip = ms;
         t.Controls.Add(ms, 0, 1);
-        ToolStripMenuItem f = new ToolStripMenuItem("File"); ms.Items.Add(f);
+        ToolStripMenuItem file = new ToolStripMenuItem("File"); ms.Items.Add(file);
         // Every menu command goes through Item, and so through Run, which commits any cell or
         // formula-bar edit first and turns thrown exceptions into a message box.
-        Item(f, "New workbook", NewBook); Item(f, "Open...", Open); Item(f, "Save", delegate { Save(false); }); Item(f, "Save as...", delegate { Save(true); });
-        Item(f, "Import CSV as a sheet...", ImportCsv); Item(f, "Export current sheet as CSV...", ExportCsv); Item(f, "Exit", Close);
+        Item(file, "New workbook", NewBook); Item(file, "Open...", Open); Item(file, "Save", delegate { Save(false); }); Item(file, "Save as...", delegate { Save(true); });
+        Item(file, "Import CSV as a sheet...", ImportCsv); Item(file, "Export current sheet as CSV...", ExportCsv); Item(file, "Exit", Close);
         ToolStripMenuItem edit = new ToolStripMenuItem("Edit"); ms.Items.Add(edit);
         Item(edit, "Undo   Ctrl+Z", Undo); Item(edit, "Redo   Ctrl+Y", Redo); Item(edit, "Cut   Ctrl+X", delegate { Copy(true); }); Item(edit, "Copy   Ctrl+C", delegate { Copy(false); });
         Item(edit, "Paste   Ctrl+V", Paste); Item(edit, "Clear values   Delete", Clear); Item(edit, "Find and replace   Ctrl+F", FindDialog);
@@ -106,11 +106,11 @@ public class Sheet : Form {
         // one undo step.
         freezeItem = Item(view, "Freeze first row", delegate { Doc.Freeze = !Doc.Freeze; grid.Rows[0].Frozen = Doc.Freeze; Changed(); });
         Item(view, "Fit columns to contents", FitColumns);
-        ToolStripMenuItem d = new ToolStripMenuItem("Data"); ms.Items.Add(d);
+        ToolStripMenuItem data = new ToolStripMenuItem("Data"); ms.Items.Add(data);
         // Changing header mode re-runs the filters because row 0 stays visible under a filter only
         // when it is a header.
-        headerItem = Item(d, "First row is a header", delegate { Doc.Headers = !Doc.Headers; ApplyFilters(); Changed(); });
-        Item(d, "Sort...", SortDialog); Item(d, "Filter...", FilterDialog); Item(d, "Clear all filters", delegate { Doc.Filters.Clear(); ApplyFilters(); Changed(); });
+        headerItem = Item(data, "First row is a header", delegate { Doc.Headers = !Doc.Headers; ApplyFilters(); Changed(); });
+        Item(data, "Sort...", SortDialog); Item(data, "Filter...", FilterDialog); Item(data, "Clear all filters", delegate { Doc.Filters.Clear(); ApplyFilters(); Changed(); });
         ToolStripMenuItem sheets = new ToolStripMenuItem("Sheets"); ms.Items.Add(sheets);
         Item(sheets, "Add sheet", AddSheet); Item(sheets, "Rename sheet", RenameSheet); Item(sheets, "Delete sheet", DeleteSheet);
         ToolStripMenuItem help = new ToolStripMenuItem("Help"); ms.Items.Add(help); Item(help, "Quick guide", Help);
@@ -131,19 +131,18 @@ public class Sheet : Form {
         // become regular.
         Tool(style, "B", delegate { bool bold = !Data(grid.CurrentCell).Bold; FormatCells(delegate(Cell c) { c.Bold = bold; }); }, palette[5]).Font = new Font(Font, FontStyle.Bold);
         ToolStripDropDownButton size = new ToolStripDropDownButton("Size");
-        // x copies the loop value so each menu entry's handler applies its own size.
-        foreach (float n in new[] { 8f, 10f, 12f, 14f, 16f, 20f, 24f, 32f }) { var x = n; size.DropDownItems.Add(x.ToString(), null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Size = x; }); }); }); }
+        foreach (float n in new[] { 8f, 10f, 12f, 14f, 16f, 20f, 24f, 32f }) size.DropDownItems.Add(n.ToString(), null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Size = n; }); }); });
         style.Items.Add(size);
         ToolStripDropDownButton align = new ToolStripDropDownButton("Align");
-        foreach (string n in new[]{"Left","Center","Right"}) { var v=n; align.DropDownItems.Add(v, null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Align=v; }); }); }); }
+        foreach (string n in new[]{"Left","Center","Right"}) align.DropDownItems.Add(n, null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Align=n; }); }); });
         style.Items.Add(align);
         ToolStripDropDownButton numbers = new ToolStripDropDownButton("Number format");
-        foreach (string n in new[]{"General","Number","Integer","Currency","Percent","Date"}) { var v=n; numbers.DropDownItems.Add(v, null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Number=v; }); }); }); }
+        foreach (string n in new[]{"General","Number","Integer","Currency","Percent","Date"}) numbers.DropDownItems.Add(n, null, delegate { Run(delegate { FormatCells(delegate(Cell c) { c.Number=n; }); }); });
         style.Items.Add(numbers);
         Tool(style, "Borders", delegate { bool on = !Data(grid.CurrentCell).Border; FormatCells(delegate(Cell c) { c.Border = on; }); }, palette[4]);
         Tool(style, "Text color", delegate { ColorPick(false); }, palette[0]);
         style.Items.Add(new ToolStripLabel("Fill:"));
-        foreach (Color c in palette) { var color = c; ToolStripButton b = Tool(style, " ", delegate { FormatCells(delegate(Cell cell) { cell.Back = ColorTranslator.ToHtml(color); }); }, color); b.ToolTipText="Fill selected cells " + ColorTranslator.ToHtml(color); b.AutoSize = false; b.Width = 25; }
+        foreach (Color color in palette) { ToolStripButton b = Tool(style, " ", delegate { FormatCells(delegate(Cell cell) { cell.Back = ColorTranslator.ToHtml(color); }); }, color); b.ToolTipText="Fill selected cells " + ColorTranslator.ToHtml(color); b.AutoSize = false; b.Width = 25; }
         Tool(style, "More...", delegate { ColorPick(true); }, Color.White);
         // Resets to exactly the defaults that CaptureSheet treats as unformatted, so a reset cell
         // with no text is no longer stored.
@@ -246,7 +245,7 @@ public class Sheet : Form {
     /// Turns a zero-based column index into letters in bijective base 26: 0 gives A, 25 gives Z, 26
     /// becomes 27 and gives remainders 0 and 0, so AA, and 701 gives ZZ.
     /// </summary>
-    static string Column(int n){ string t=""; n++; while(n>0){ t=(char)(65+(n-1)%26)+t; n=(n-1)/26;} return t; }
+    static string Column(int n){ string t=""; n++; while(n>0){ t=(char)('A'+(n-1)%26)+t; n=(n-1)/26;} return t; }
     /// <summary>
     /// A grid cell's Cell model is created lazily in its Tag, so reading a cell through this method
     /// gives it a Tag. A null cell yields a detached Cell, so changes made to that Cell are lost.
@@ -405,7 +404,7 @@ public class Sheet : Form {
     /// sheet back whether or not writing succeeded. Native files are serialized once and written as
     /// UTF-8 without a byte-order mark.
     /// </summary>
-    void SaveTo(string dest){ CaptureSheet(); if(Path.GetExtension(dest).ToLowerInvariant()==".xlsx"){ int active0=active; try{AtomicWrite(dest,delegate(string tmp){ExcelFile.Write(tmp,book,delegate(int sheet,int r,int c){ if(active!=sheet){active=sheet;Render();} try{return Value(r,c,new HashSet<string>());}catch{return null;}});});} finally{active=active0;book.Active=active0;Render();} } else {string state=Serialize();AtomicWrite(dest,delegate(string tmp){File.WriteAllText(tmp,state,new UTF8Encoding(false));});} }
+    void SaveTo(string dest){ CaptureSheet(); if(Path.GetExtension(dest).ToLowerInvariant()==".xlsx"){ int original=active; try{AtomicWrite(dest,delegate(string tmp){ExcelFile.Write(tmp,book,delegate(int sheet,int r,int c){ if(active!=sheet){active=sheet;Render();} try{return Value(r,c,new HashSet<string>());}catch{return null;}});});} finally{active=original;book.Active=original;Render();} } else {string state=Serialize();AtomicWrite(dest,delegate(string tmp){File.WriteAllText(tmp,state,new UTF8Encoding(false));});} }
     /// <summary>
     /// Proceeds at once when nothing is unsaved. Otherwise No continues, Yes continues only if the
     /// save completes, and Cancel stops.
@@ -512,7 +511,7 @@ public class Sheet : Form {
     /// the same place if that row is still visible, or to the first visible row. Filtered column
     /// headers get an asterisk.
     /// </summary>
-    void ApplyFilters(){ if(grid.RowCount==0)return; int r0=grid.CurrentCell==null?0:grid.CurrentCell.RowIndex,c0=grid.CurrentCell==null?0:grid.CurrentCell.ColumnIndex; bool old=busy;busy=true;try{grid.CurrentCell=null; foreach(DataGridViewRow r in grid.Rows) r.Visible=(r.Index==0&&Doc.Headers)||Doc.Filters.All(f=>int.Parse(f.Key)>=0&&int.Parse(f.Key)<grid.ColumnCount&&Convert.ToString(grid[int.Parse(f.Key),r.Index].FormattedValue).IndexOf(f.Value,StringComparison.CurrentCultureIgnoreCase)>=0); DataGridViewRow fd=grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r=>r.Visible); if(fd!=null)grid.CurrentCell=grid[Math.Min(c0,grid.ColumnCount-1),(r0<grid.RowCount&&grid.Rows[r0].Visible)?r0:fd.Index]; foreach(DataGridViewColumn c in grid.Columns)c.HeaderText=Column(c.Index)+(Doc.Filters.ContainsKey(c.Index.ToString())?"  *":""); }finally{busy=old;} Selection(); }
+    void ApplyFilters(){ if(grid.RowCount==0)return; int r0=grid.CurrentCell==null?0:grid.CurrentCell.RowIndex,c0=grid.CurrentCell==null?0:grid.CurrentCell.ColumnIndex; bool old=busy;busy=true;try{grid.CurrentCell=null; foreach(DataGridViewRow r in grid.Rows) r.Visible=(r.Index==0&&Doc.Headers)||Doc.Filters.All(f=>int.Parse(f.Key)>=0&&int.Parse(f.Key)<grid.ColumnCount&&Convert.ToString(grid[int.Parse(f.Key),r.Index].FormattedValue).IndexOf(f.Value,StringComparison.CurrentCultureIgnoreCase)>=0); DataGridViewRow firstVisible=grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r=>r.Visible); if(firstVisible!=null)grid.CurrentCell=grid[Math.Min(c0,grid.ColumnCount-1),(r0<grid.RowCount&&grid.Rows[r0].Visible)?r0:firstVisible.Index]; foreach(DataGridViewColumn c in grid.Columns)c.HeaderText=Column(c.Index)+(Doc.Filters.ContainsKey(c.Index.ToString())?"  *":""); }finally{busy=old;} Selection(); }
     /// <summary>
     /// Edits one column's filter at a time. Choosing a column loads its existing text, an empty box
     /// removes that column's filter on Apply, and Clear all removes every filter at once and closes
@@ -520,12 +519,12 @@ public class Sheet : Form {
     /// </summary>
     void FilterDialog(){ using(Form f=Dialog("Find the rows you need",480,240)){ f.Controls.Add(new Label{Text="Column",Left=18,Top=20,AutoSize=true}); ComboBox cols=new ComboBox{Left=130,Top=17,Width=310,DropDownStyle=ComboBoxStyle.DropDownList}; for(int i=0;i<grid.ColumnCount;i++)cols.Items.Add(ColumnLabel(i));cols.SelectedIndex=grid.CurrentCell==null?0:grid.CurrentCell.ColumnIndex;f.Controls.Add(cols); f.Controls.Add(new Label{Text="Contains",Left=18,Top=65,AutoSize=true});TextBox text=new TextBox{Left=130,Top=62,Width=310};f.Controls.Add(text); cols.SelectedIndexChanged+=delegate{text.Text=Doc.Filters.ContainsKey(cols.SelectedIndex.ToString())?Doc.Filters[cols.SelectedIndex.ToString()]:"";}; text.Text=Doc.Filters.ContainsKey(cols.SelectedIndex.ToString())?Doc.Filters[cols.SelectedIndex.ToString()]:""; f.Controls.Add(new Label{Text="Blank clears this column's filter. Other filters stay active.",Left=18,Top=102,Width=420,Height=35}); Button apply=new Button{Text="Apply",Left=150,Top=150,Width=90,DialogResult=DialogResult.OK,BackColor=palette[3]},clear=new Button{Text="Clear all",Left=250,Top=150,Width=90},cancel=new Button{Text="Cancel",Left=350,Top=150,Width=90,DialogResult=DialogResult.Cancel}; f.Controls.AddRange(new Control[]{apply,clear,cancel});f.AcceptButton=apply;f.CancelButton=cancel; clear.Click+=delegate{Doc.Filters.Clear();ApplyFilters();Changed();f.Close();}; if(f.ShowDialog(this)==DialogResult.OK){ if(text.Text=="")Doc.Filters.Remove(cols.SelectedIndex.ToString());else Doc.Filters[cols.SelectedIndex.ToString()]=text.Text; ApplyFilters();Changed(); } } }
     /// <summary>
-    /// he is the last row with any text; when no row below row 0 is used there is nothing to sort.
+    /// lastUsed is the last row with any text; when no row below row 0 is used there is nothing to sort.
     /// A selection spanning several visible rows offers and pre-selects that range, so rows 3 to 6
     /// appear as Selected rows 4 to 7. When the header box is ticked and the range starts at row 0,
     /// that row is kept out of the sort, and the box also sets the sheet's header mode.
     /// </summary>
-    void SortDialog(){ var selected=Selected().ToList(); int he=-1;foreach(DataGridViewRow r in grid.Rows)if(r.Cells.Cast<DataGridViewCell>().Any(c=>c.Tag!=null&&Data(c).Raw!=""))he=r.Index; if(he<1)return; bool subset=selected.Select(c=>c.RowIndex).Distinct().Count()>1; int sr=subset?selected.Min(c=>c.RowIndex):0,er=subset?selected.Max(c=>c.RowIndex):he; using(Form f=Dialog("Put things in order",500,305)){ ComboBox cols=new ComboBox{Left=145,Top=18,Width=310,DropDownStyle=ComboBoxStyle.DropDownList}; for(int i=0;i<grid.ColumnCount;i++)cols.Items.Add(ColumnLabel(i));cols.SelectedIndex=grid.CurrentCell==null?0:grid.CurrentCell.ColumnIndex;f.Controls.Add(cols); f.Controls.Add(new Label{Text="Sort by",Left=18,Top=22,AutoSize=true});ComboBox dir=new ComboBox{Left=145,Top=60,Width=310,DropDownStyle=ComboBoxStyle.DropDownList};dir.Items.AddRange(new object[]{"A to Z / Smallest first","Z to A / Largest first"});dir.SelectedIndex=0;f.Controls.Add(dir);ComboBox range=new ComboBox{Left=145,Top=102,Width=310,DropDownStyle=ComboBoxStyle.DropDownList};range.Items.Add("All used rows");if(subset)range.Items.Add("Selected rows "+(sr+1)+" to "+(er+1));range.SelectedIndex=subset?1:0;f.Controls.Add(range);f.Controls.Add(new Label{Text="Rows",Left=18,Top=106,AutoSize=true}); CheckBox header=new CheckBox{Text="Keep row 1 as a header",Checked=Doc.Headers,Left=18,Top=145,Width=300};f.Controls.Add(header); f.Controls.Add(new Label{Text="Complete rows move together. Active filters are cleared.\nFormula references stay as typed. Undo can restore the order.",Left=18,Top=178,Width=445,Height=40}); Button ok=new Button{Text="Sort",Left=270,Top=228,Width=90,DialogResult=DialogResult.OK,BackColor=palette[1]},cancel=new Button{Text="Cancel",Left=370,Top=228,Width=85,DialogResult=DialogResult.Cancel};f.Controls.Add(ok);f.Controls.Add(cancel);f.AcceptButton=ok;f.CancelButton=cancel;if(f.ShowDialog(this)==DialogResult.OK){int first=range.SelectedIndex==1?sr:0,last=range.SelectedIndex==1?er:he;if(header.Checked&&first==0)first=1;Doc.Headers=header.Checked;SortRows(first,last,cols.SelectedIndex,dir.SelectedIndex==1);} } }
+    void SortDialog(){ var selected=Selected().ToList(); int lastUsed=-1;foreach(DataGridViewRow r in grid.Rows)if(r.Cells.Cast<DataGridViewCell>().Any(c=>c.Tag!=null&&Data(c).Raw!=""))lastUsed=r.Index; if(lastUsed<1)return; bool subset=selected.Select(c=>c.RowIndex).Distinct().Count()>1; int sr=subset?selected.Min(c=>c.RowIndex):0,er=subset?selected.Max(c=>c.RowIndex):lastUsed; using(Form f=Dialog("Put things in order",500,305)){ ComboBox cols=new ComboBox{Left=145,Top=18,Width=310,DropDownStyle=ComboBoxStyle.DropDownList}; for(int i=0;i<grid.ColumnCount;i++)cols.Items.Add(ColumnLabel(i));cols.SelectedIndex=grid.CurrentCell==null?0:grid.CurrentCell.ColumnIndex;f.Controls.Add(cols); f.Controls.Add(new Label{Text="Sort by",Left=18,Top=22,AutoSize=true});ComboBox dir=new ComboBox{Left=145,Top=60,Width=310,DropDownStyle=ComboBoxStyle.DropDownList};dir.Items.AddRange(new object[]{"A to Z / Smallest first","Z to A / Largest first"});dir.SelectedIndex=0;f.Controls.Add(dir);ComboBox range=new ComboBox{Left=145,Top=102,Width=310,DropDownStyle=ComboBoxStyle.DropDownList};range.Items.Add("All used rows");if(subset)range.Items.Add("Selected rows "+(sr+1)+" to "+(er+1));range.SelectedIndex=subset?1:0;f.Controls.Add(range);f.Controls.Add(new Label{Text="Rows",Left=18,Top=106,AutoSize=true}); CheckBox header=new CheckBox{Text="Keep row 1 as a header",Checked=Doc.Headers,Left=18,Top=145,Width=300};f.Controls.Add(header); f.Controls.Add(new Label{Text="Complete rows move together. Active filters are cleared.\nFormula references stay as typed. Undo can restore the order.",Left=18,Top=178,Width=445,Height=40}); Button ok=new Button{Text="Sort",Left=270,Top=228,Width=90,DialogResult=DialogResult.OK,BackColor=palette[1]},cancel=new Button{Text="Cancel",Left=370,Top=228,Width=85,DialogResult=DialogResult.Cancel};f.Controls.Add(ok);f.Controls.Add(cancel);f.AcceptButton=ok;f.CancelButton=cancel;if(f.ShowDialog(this)==DialogResult.OK){int first=range.SelectedIndex==1?sr:0,last=range.SelectedIndex==1?er:lastUsed;if(header.Checked&&first==0)first=1;Doc.Headers=header.Checked;SortRows(first,last,cols.SelectedIndex,dir.SelectedIndex==1);} } }
     /// <summary>
     /// Sorts whole rows first..last by the computed value in one column. Blanks go last in either
     /// direction. Two numbers compare numerically and anything else compares as case-insensitive
